@@ -156,8 +156,9 @@ namespace Lidgren.Network
             };
             listener.PeerConnectedEvent += peer =>
             {
-                peer.Tag = new NetConnection(peer);
-                Receive(new NetIncomingMessage(NetIncomingMessageType.StatusChanged, peer, (NetConnection)peer.Tag, new byte[0]));
+                NetConnection connection = new NetConnection(peer);
+                peer.Tag = connection;
+                Receive(new NetIncomingMessage(NetIncomingMessageType.StatusChanged, peer, connection, new byte[0]));
             };
             listener.PeerDisconnectedEvent += (peer, info) =>
             {
