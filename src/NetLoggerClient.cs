@@ -170,7 +170,7 @@ namespace NetLoggerLib
         void GotMessage(object peer)
         {
             NetIncomingMessage inc = ReadMessage();
-            GotMessage(inc);
+            if (inc != null) GotMessage(inc);
         }
 
         void GotMessage(NetIncomingMessage msg)
@@ -222,6 +222,8 @@ namespace NetLoggerLib
                     Listener.OnInit(ClientId);
                     WaitForInit = false;
                     Inited = true;
+                    while (MessageQueue.Any())
+                        base.SendMessage(MessageQueue.Dequeue(), NetDeliveryMethod.ReliableOrdered);
                     break;
                case MessageType.EnableFrameLogResponse:
                     bool enableFrameLog = msg.ReadBoolean();

@@ -178,7 +178,7 @@ namespace NetLoggerLib
 
         private void DisconnectClient(NetConnection connection)
         {
-            var client = ClientInfoBag[connection];
+            if (!ClientInfoBag.TryGetValue(connection, out var client)) return;
             client.Connected = false;
             Listener.UpdateClientList();
             Listener.Log(1, "Client disconnected: " + client.ClientId);

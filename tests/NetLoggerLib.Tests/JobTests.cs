@@ -121,20 +121,22 @@ namespace NetLoggerLib.Tests
             DateTime end = DateTime.UtcNow.AddSeconds(5);
             while (true)
             {
-                Context.Pump();
                 foreach (NetLoggerClient client in UpdatedClients) client.Update();
+                Context.Pump();
                 if (condition()) return;
                 Assert.True(DateTime.UtcNow < end, "timed out");
                 Thread.Sleep(10);
             }
         }
 
+        // A client on the sync context may also call Update in its frame loop, which then takes the messages first.
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void ClientFindsServerAndGetsItsClientId(bool useSychContext)
+        [InlineData(false, false)]
+        [InlineData(true, false)]
+        [InlineData(true, true)]
+        public void ClientFindsServerAndGetsItsClientId(bool useSychContext, bool alsoUpdate)
         {
-            (NetLoggerClient client, ClientInfo clientInfo) = Connect(useSychContext);
+            (NetLoggerClient client, ClientInfo clientInfo) = Connect(useSychContext, alsoUpdate ? UpdatedClients.Add : null);
 
             Assert.Same(clientInfo, Assert.Single(Server.ClientInfoBag.Values));
             Assert.True(clientInfo.Connected);
@@ -250,15 +252,13 @@ namespace NetLoggerLib.Tests
         }
 
         [Fact]
-        public void RecordLoggedBeforeConnectionIsSentWithTheNextOne()
+        public void RecordLoggedBeforeConnectionIsSentOnceConnected()
         {
             (NetLoggerClient client, ClientInfo clientInfo) = Connect(false, c => c.Log("boot", "early"));
-            Assert.Empty(clientInfo.LogRecordBag);
 
-            client.Log("boot", "late");
-            Until(() => clientInfo.LogRecordBag.Count == 2);
+            Until(() => clientInfo.LogRecordBag.Count == 1);
 
-            Assert.Equal(new[] { "early", "late" }, clientInfo.LogRecordBag.Select(record => record.Format(false)));
+            Assert.Equal("early", clientInfo.LogRecordBag[0].Format(false));
         }
     }
 }
