@@ -161,8 +161,7 @@ namespace NetLoggerLib
             {
                 while (MessageQueue.Any())
                 {
-                    var msgToSend = MessageQueue.Dequeue();
-                    base.SendMessage(msgToSend, NetDeliveryMethod.ReliableOrdered);
+                    base.SendMessage(MessageQueue.Dequeue(), NetDeliveryMethod.ReliableOrdered);
                 }
             }
         }
@@ -226,8 +225,7 @@ namespace NetLoggerLib
                         base.SendMessage(MessageQueue.Dequeue(), NetDeliveryMethod.ReliableOrdered);
                     break;
                case MessageType.EnableFrameLogResponse:
-                    bool enableFrameLog = msg.ReadBoolean();
-                    EnableFrameLog = enableFrameLog;
+                    EnableFrameLog = msg.ReadBoolean();
                     break;
             }
 
